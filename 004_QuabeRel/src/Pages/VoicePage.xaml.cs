@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
-using QuabeRel.Helpers;
 using QuabeRel.Models;
 using QuabeRel.Services;
 using System;

@@ -6,7 +6,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using QuabeRel.Infrastructure;
-using QuabeRel.Windows;
 using WinRT.Interop;
 
 namespace QuabeRel.Services;

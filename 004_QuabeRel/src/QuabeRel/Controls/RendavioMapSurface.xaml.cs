@@ -77,7 +77,7 @@ public sealed partial class RendavioMapSurface : UserControl
 
     public double ZoomFactor => _zoomFactor;
 
-    public void SetZoomFactor(double value, bool animate = false)
+    public void SetZoomFactor(double value, bool applyToNewGame = false)
     {
         double clamped = Math.Clamp(value, 1.0, 8.0);
         if (Math.Abs(clamped - _zoomFactor) < 0.0001) return;

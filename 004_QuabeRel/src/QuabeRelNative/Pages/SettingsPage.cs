@@ -100,7 +100,7 @@ namespace QuabeRel.Pages
 
         private void State_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(AppState.ConnectionLabel))
+            if (e.PropertyName == nameof(AppStateService.ConnectionLabel))
                 DispatcherQueue.TryEnqueue(RenderConnection);
         }
 
