@@ -699,7 +699,7 @@ public sealed class MapWindowService : ObservableObject, IDisposable
         Raise(nameof(IsExpanded));
     }
 
-    private static bool IsTheIsleForegroundNow()
+    internal static bool IsTheIsleForegroundNow()
     {
         try
         {
