@@ -120,18 +120,21 @@ public sealed class NativePlayOverlayHost : IDisposable
         _miniMapSurface.RefreshPresentation();
 
         // While the HUDs are being dragged in edit mode their saved positions are stale: leave them where they are.
+        // The HUD heights fit their text (device-independent); positions and widths are screen pixels.
         if (!_editMode)
         {
-            _playerHud!.Place(
+            var playerHeight = (int)(PlayerHudHeight * _playerHud!.Scale);
+            var pveHeight = (int)(PveHudHeight * _pveHud!.Scale);
+            _playerHud.Place(
                 settings.GamePlayerHealthHudPositionSaved ? settings.GamePlayerHealthHudX : work.X + ScreenMargin,
-                settings.GamePlayerHealthHudPositionSaved ? settings.GamePlayerHealthHudY : work.Y + work.Height - PveHudHeight - PlayerHudHeight - ScreenMargin,
+                settings.GamePlayerHealthHudPositionSaved ? settings.GamePlayerHealthHudY : work.Y + work.Height - pveHeight - playerHeight - ScreenMargin,
                 settings.GameHealthHudWidth,
-                PlayerHudHeight);
-            _pveHud!.Place(
+                playerHeight);
+            _pveHud.Place(
                 settings.GamePveTargetHudPositionSaved ? settings.GamePveTargetHudX : work.X + ScreenMargin,
-                settings.GamePveTargetHudPositionSaved ? settings.GamePveTargetHudY : work.Y + work.Height - PveHudHeight - ScreenMargin,
+                settings.GamePveTargetHudPositionSaved ? settings.GamePveTargetHudY : work.Y + work.Height - pveHeight - ScreenMargin,
                 settings.GamePveTargetHudWidth,
-                PveHudHeight);
+                pveHeight);
         }
         _playerHud!.SetOpacity(settings.GamePlayerHealthOpacity);
         _pveHud!.SetOpacity(settings.GamePveTargetOpacity);
@@ -218,6 +221,8 @@ public sealed class NativePlayOverlayHost : IDisposable
 
         public global::Windows.Graphics.PointInt32 Position => _appWindow.Position;
 
+        public double Scale => NativeMethods.GetDpiForWindow(_hwnd) / 96.0;
+
         public void Place(int x, int y, int width, int height)
             => _appWindow.MoveAndResize(new global::Windows.Graphics.RectInt32(x, y, width, height));
 
@@ -271,6 +276,9 @@ public sealed class NativePlayOverlayHost : IDisposable
 
         [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
         internal static extern nint SetWindowLongPtr(IntPtr hWnd, int nIndex, nint dwNewLong);
+
+        [DllImport("user32.dll")]
+        internal static extern uint GetDpiForWindow(IntPtr hWnd);
 
         [DllImport("user32.dll")]
         internal static extern bool SetLayeredWindowAttributes(IntPtr hWnd, uint crKey, byte bAlpha, uint dwFlags);
