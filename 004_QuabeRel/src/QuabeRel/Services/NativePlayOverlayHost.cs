@@ -201,6 +201,7 @@ public sealed class NativePlayOverlayHost : IDisposable
                 Title = title,
                 Content = new Border
                 {
+                    RequestedTheme = ElementTheme.Dark,
                     Background = new SolidColorBrush(ColorHelper.FromArgb(230, 9, 14, 17)),
                     Padding = new Thickness(8),
                     Child = content
