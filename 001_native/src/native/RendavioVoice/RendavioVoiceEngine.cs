@@ -872,6 +872,11 @@ internal sealed class VoiceEngineCore : IDisposable
         try { cts?.Cancel(); } catch { }
         try { task?.Wait(TimeSpan.FromSeconds(2)); } catch { }
         cts?.Dispose();
+        lock (_gate)
+        {
+            // The worker may have written its state again before it saw the cancellation.
+            if (_connectionTask is null) _state = "idle";
+        }
     }
 
     private static void ConfigureLowLatencyVoiceTunnel(
