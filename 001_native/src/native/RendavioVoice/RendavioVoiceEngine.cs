@@ -874,8 +874,12 @@ internal sealed class VoiceEngineCore : IDisposable
         cts?.Dispose();
         lock (_gate)
         {
-            // The worker may have written its state again before it saw the cancellation.
-            if (_connectionTask is null) _state = "idle";
+            // The worker may have written its state or error again before it saw the cancellation.
+            if (_connectionTask is null)
+            {
+                _state = "idle";
+                _lastError = string.Empty;
+            }
         }
     }
 
