@@ -1,5 +1,7 @@
+extern alias Engine;
+
+using Engine::RendavioVoiceEngine;
 using NAudio.Wave;
-using RendavioVoiceEngine;
 using Xunit;
 
 namespace QuabeRel.Tests.Voice;
