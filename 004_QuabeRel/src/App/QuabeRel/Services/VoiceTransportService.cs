@@ -1,4 +1,3 @@
-using Microsoft.UI.Xaml;
 using QuabeRel.Infrastructure;
 using QuabeRel.Models;
 using System.Runtime.InteropServices;
