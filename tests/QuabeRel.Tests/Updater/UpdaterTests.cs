@@ -83,8 +83,10 @@ public sealed class UpdaterTests
 
     private static string Sha256(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
 
-    /// <summary>A player package: the built launcher, a Runtime/QuabeRel.exe assembly with FileVersion <see cref="Version"/>, and the required entries.</summary>
-    private string WritePackage(string folder, string? extraEntry = null)
+    private string WritePackage(string folder, string? extraEntry = null) => WritePackage(folder, _install, Version, extraEntry);
+
+    /// <summary>A player package: the launcher of install, a Runtime/QuabeRel.exe assembly with FileVersion version, and the required entries.</summary>
+    internal static string WritePackage(string folder, string install, string version, string? extraEntry = null)
     {
         var content = TestPaths.TempFolder("package");
         foreach (var name in new[] { "Config/main.json", "Voice/RendavioVoiceEngine/RendavioVoiceEngine.exe", "Updater/QuabeRelUpdater.exe" })
@@ -94,15 +96,12 @@ public sealed class UpdaterTests
         }
 
         File.WriteAllText(Path.Combine(content, "release-profile.json"), PlayerProfile);
-        File.Copy(Path.Combine(_install, "QuabeRel.exe"), Path.Combine(content, "QuabeRel.exe"));
-        var runtime = new PersistedAssemblyBuilder(new AssemblyName("QuabeRel"), typeof(object).Assembly,
-            [new CustomAttributeBuilder(typeof(AssemblyFileVersionAttribute).GetConstructor([typeof(string)])!, [Version])]);
-        runtime.DefineDynamicModule("QuabeRel");
+        File.Copy(Path.Combine(install, "QuabeRel.exe"), Path.Combine(content, "QuabeRel.exe"));
         Directory.CreateDirectory(Path.Combine(content, "Runtime"));
-        runtime.Save(Path.Combine(content, "Runtime", "QuabeRel.exe"));
+        WriteRuntime(Path.Combine(content, "Runtime", "QuabeRel.exe"), version);
 
         Directory.CreateDirectory(folder);
-        var package = Path.Combine(folder, $"QuabeRel-{Version}-{Guid.NewGuid():N}.zip");
+        var package = Path.Combine(folder, $"QuabeRel-{version}-{Guid.NewGuid():N}.zip");
         ZipFile.CreateFromDirectory(content, package);
         if (extraEntry is not null)
         {
@@ -111,5 +110,14 @@ public sealed class UpdaterTests
         }
 
         return package;
+    }
+
+    /// <summary>A small managed assembly carrying the file version, as Runtime/QuabeRel.exe.</summary>
+    internal static void WriteRuntime(string path, string version)
+    {
+        var runtime = new PersistedAssemblyBuilder(new AssemblyName("QuabeRel"), typeof(object).Assembly,
+            [new CustomAttributeBuilder(typeof(AssemblyFileVersionAttribute).GetConstructor([typeof(string)])!, [version])]);
+        runtime.DefineDynamicModule("QuabeRel");
+        runtime.Save(path);
     }
 }
