@@ -6,7 +6,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using QuabeRel.Infrastructure;
-using QuabeRel.Windows;
 using WinRT.Interop;
 
 namespace QuabeRel.Services;
@@ -700,7 +699,7 @@ public sealed class MapWindowService : ObservableObject, IDisposable
         Raise(nameof(IsExpanded));
     }
 
-    private static bool IsTheIsleForegroundNow()
+    internal static bool IsTheIsleForegroundNow()
     {
         try
         {
