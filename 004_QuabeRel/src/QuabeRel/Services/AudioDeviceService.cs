@@ -7,7 +7,7 @@ using RendavioVoiceEngine;
 namespace QuabeRel.Services;
 
 // Local audio for the Voice page and first-run setup: the Windows endpoints, the microphone monitor
-// (the engine's MicrophoneSignalProcessor on 48 kHz mono, played back) and the output test tone.
+// (the engine's CaptureAudioConverter and MicrophoneSignalProcessor, played back) and the output test tone.
 public sealed class AudioDeviceService : IDisposable
 {
     private const float TestToneFrequencyHz = 440f;
@@ -50,19 +50,7 @@ public sealed class AudioDeviceService : IDisposable
             }
             input = new WasapiCapture(inputDevice, true, 40) { ShareMode = AudioClientShareMode.Shared };
 
-            // Capture format -> 48 kHz 16-bit mono, the format the engine processes.
-            WaveFormat format = input.WaveFormat;
-            if (format.Encoding == WaveFormatEncoding.Extensible)
-            {
-                format = format.BitsPerSample == 32
-                    ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
-                    : new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels);
-            }
-            var captured = new BufferedWaveProvider(format) { ReadFully = false, DiscardOnBufferOverflow = true };
-            ISampleProvider samples = captured.ToSampleProvider();
-            if (format.Channels > 1) samples = new MultiplexingSampleProvider([samples], 1);
-            if (format.SampleRate != EngineConstants.SampleRate) samples = new WdlResamplingSampleProvider(samples, EngineConstants.SampleRate);
-            var converted = new SampleToWaveProvider16(samples);
+            var converter = new CaptureAudioConverter(input.WaveFormat);
 
             var playback = new BufferedWaveProvider(new WaveFormat(EngineConstants.SampleRate, 16, 1))
             {
@@ -76,11 +64,7 @@ public sealed class AudioDeviceService : IDisposable
 
             input.DataAvailable += (_, e) =>
             {
-                captured.AddSamples(e.Buffer, 0, e.BytesRecorded);
-                long frames = (long)captured.BufferedBytes / format.BlockAlign * EngineConstants.SampleRate / format.SampleRate;
-                byte[] pcm = new byte[frames * 2];
-                int read = converted.Read(pcm, 0, pcm.Length);
-                if (read < pcm.Length) Array.Resize(ref pcm, read);
+                byte[] pcm = converter.Convert(e.Buffer, e.BytesRecorded);
                 int peak = processor.ProcessInPlace(pcm, _monitorGain);
                 playback.AddSamples(pcm, 0, pcm.Length);
                 level(peak / 32767f);
