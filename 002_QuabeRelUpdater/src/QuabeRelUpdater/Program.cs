@@ -88,7 +88,9 @@ internal static class Program
     private static void ApplyUpdate(UpdateOptions options)
     {
         if (!File.Exists(options.PackagePath)) throw new FileNotFoundException("The downloaded update package is missing.", options.PackagePath);
-        VerifyDownloadedPackage(options);
+        // Hash, validate and extract through one handle that shuts out writers, so the files installed are the bytes verified.
+        using var package = new FileStream(options.PackagePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        VerifyDownloadedPackage(options, package);
         if (!Directory.Exists(options.InstallDirectory)) throw new DirectoryNotFoundException("QuabeRel install directory was not found.");
         var temp = Path.Combine(Path.GetTempPath(), "QuabeRelUpdate", Guid.NewGuid().ToString("N"));
         var staging = Path.Combine(temp, "staging");
@@ -97,8 +99,8 @@ internal static class Program
         var preserveRecoveryFiles = false;
         try
         {
-            Log("Validating update archive."); ValidateArchive(options.PackagePath, staging);
-            Log("Extracting update package."); ZipFile.ExtractToDirectory(options.PackagePath, staging, true);
+            Log("Validating update archive."); ValidateArchive(package, staging);
+            Log("Extracting update package."); ZipFile.ExtractToDirectory(package, staging, true);
             ValidatePackage(staging, options.ExpectedVersion);
             var packageEntries = Directory.EnumerateFileSystemEntries(staging).Select(Path.GetFileName).Where(name => !string.IsNullOrWhiteSpace(name)).Cast<string>().ToArray();
             if (packageEntries.Length == 0 || packageEntries.Any(static name => !PublicPackageEntries.Contains(name)))
@@ -208,12 +210,12 @@ internal static class Program
         if (!IsPathInside(options.PackagePath, acceptedCache)) throw new InvalidDataException("The update package is outside the QuabeRel update cache.");
     }
 
-    private static void ValidateArchive(string packagePath, string stagingRoot)
+    private static void ValidateArchive(Stream package, string stagingRoot)
     {
         var staging = Path.GetFullPath(stagingRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
         const long maxExpandedBytes = 3L * 1024 * 1024 * 1024;
         long declared = 0;
-        using var archive = ZipFile.OpenRead(packagePath);
+        using var archive = new ZipArchive(package, ZipArchiveMode.Read, leaveOpen: true);
         if (archive.Entries.Count == 0) throw new InvalidDataException("The update archive is empty.");
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var entry in archive.Entries)
@@ -240,12 +242,10 @@ internal static class Program
         return Path.GetFullPath(candidatePath).StartsWith(parent, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static void VerifyDownloadedPackage(UpdateOptions options)
+    private static void VerifyDownloadedPackage(UpdateOptions options, Stream package)
     {
-        var info = new FileInfo(options.PackagePath);
-        if (info.Length != options.ExpectedSize) throw new InvalidDataException("Downloaded update package size changed before installation.");
-        using var stream = File.OpenRead(options.PackagePath);
-        var actual = SHA256.HashData(stream);
+        if (package.Length != options.ExpectedSize) throw new InvalidDataException("Downloaded update package size changed before installation.");
+        var actual = SHA256.HashData(package);
         var expected = Convert.FromHexString(options.ExpectedSha256);
         if (!CryptographicOperations.FixedTimeEquals(actual, expected)) throw new CryptographicException("Downloaded update package hash changed before installation.");
     }
