@@ -271,9 +271,22 @@ public sealed partial class MainWindow : Window
         }
         else if (_firstRunStep == 1)
         {
-            await ApplyFirstRunAudioSettingsAsync();
-            _firstRunStep = 2;
-            RenderFirstRunStep();
+            _firstRunBusy = true;
+            RenderFirstRunButtons();
+            try
+            {
+                await ApplyFirstRunAudioSettingsAsync();
+                _firstRunStep = 2;
+                _firstRunBusy = false;
+                RenderFirstRunStep();
+            }
+            catch (Exception exception)
+            {
+                StartupDiagnostics.Write($"First-run audio setup failed: {exception.GetType().Name}: {exception.Message}");
+                _firstRunBusy = false;
+                RenderFirstRunButtons();
+                FirstRunNextButton.Content = "Try again";
+            }
         }
         else
         {
@@ -291,15 +304,15 @@ public sealed partial class MainWindow : Window
             App.Services.Settings.Current.FirstRunSetupVersion = CurrentSetupVersion;
             await App.Services.Settings.SaveAsync();
             FirstRunOverlay.Visibility = Visibility.Collapsed;
-        }
-        catch
-        {
-            FirstRunSkipButton.Content = "Could not save";
-        }
-        finally
-        {
             _firstRunBusy = false;
             RenderFirstRunButtons();
+        }
+        catch (Exception exception)
+        {
+            StartupDiagnostics.Write($"First-run setup skip save failed: {exception.GetType().Name}: {exception.Message}");
+            _firstRunBusy = false;
+            RenderFirstRunButtons();
+            FirstRunSkipButton.Content = "Could not save";
         }
     }
 
@@ -315,16 +328,15 @@ public sealed partial class MainWindow : Window
             settings.FirstRunSetupVersion = CurrentSetupVersion;
             await App.Services.Settings.SaveAsync();
             FirstRunOverlay.Visibility = Visibility.Collapsed;
+            _firstRunBusy = false;
+            RenderFirstRunButtons();
         }
         catch (Exception exception)
         {
             StartupDiagnostics.Write($"First-run setup save failed: {exception.GetType().Name}: {exception.Message}");
-            FirstRunNextButton.Content = "Try again";
-        }
-        finally
-        {
             _firstRunBusy = false;
             RenderFirstRunButtons();
+            FirstRunNextButton.Content = "Try again";
         }
     }
 

@@ -65,8 +65,8 @@ public sealed class AppStateService : ObservableObject
             IsSigningIn=true;AuthenticationMessage="Opening Discord...";var start=await _api.StartDiscordLoginAsync(cancellationToken);
             if(!TryValidateDiscordAuthorizationUrl(start.AuthorizationUrl,out var authorizationUri))throw new InvalidOperationException("Rendavio returned an invalid Discord authorization URL.");
             var startInfo=new ProcessStartInfo(authorizationUri.AbsoluteUri){UseShellExecute=true};
-            using var browserProcess=Process.Start(startInfo);
-            if(browserProcess is null)throw new InvalidOperationException("Windows could not open the Discord authorization page.");
+            // Start returns null when an already running browser takes the page; it throws when the page cannot be opened.
+            Process.Start(startInfo)?.Dispose();
             AuthenticationMessage="Waiting for Discord authorization...";
             while(DateTimeOffset.UtcNow<start.ExpiresUtc)
             {

@@ -232,7 +232,7 @@ public sealed class NativePlayOverlayHost : IDisposable
         public void SetLocked(bool locked)
         {
             if (_appWindow.Presenter is OverlappedPresenter presenter)
-                presenter.SetBorderAndTitleBar(!locked, false);
+                presenter.SetBorderAndTitleBar(!locked, !locked);
 
             var style = NativeMethods.GetWindowLongPtr(_hwnd, NativeMethods.GwlExStyle) | NativeMethods.WsExLayered | NativeMethods.WsExToolWindow;
             style = locked

@@ -251,7 +251,7 @@ namespace QuabeRel.Pages
                     await App.Services.Settings.SaveAsync();
                 }
                 catch (OperationCanceledException) { }
-                catch { }
+                catch { DispatcherQueue.TryEnqueue(() => SaveResultText.Text = "Settings could not be saved."); }
             });
         }
 
@@ -275,7 +275,8 @@ namespace QuabeRel.Pages
             if (App.Services.Overlay.IsEditMode)
             {
                 App.Services.Overlay.LockForPlay();
-                await App.Services.Settings.SaveAsync();
+                try { await App.Services.Settings.SaveAsync(); }
+                catch { SaveResultText.Text = "Settings could not be saved."; }
             }
             else App.Services.Overlay.EnterEditMode();
             RenderOverlayMode();
@@ -288,7 +289,8 @@ namespace QuabeRel.Pages
             else
             {
                 App.Services.Overlay.LockForPlay();
-                await App.Services.Settings.SaveAsync();
+                try { await App.Services.Settings.SaveAsync(); }
+                catch { SaveResultText.Text = "Settings could not be saved."; }
             }
             RenderOverlayMode();
         }
