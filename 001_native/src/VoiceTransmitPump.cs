@@ -142,7 +142,7 @@ internal sealed class VoiceTransmitPump : IDisposable
 
             // The terminator is control, not audio. It must never cause a real
             // tail frame to be discarded before the encoder thread sends it.
-            while (CountAudioFrames_NoLock() >= MaximumQueuedFrames)
+            while (CountAudioFrames_NoLock() > MaximumQueuedFrames)
             {
                 DropOldestAudioFrame_NoLock();
                 Interlocked.Increment(ref _droppedFrameCount);

@@ -89,6 +89,7 @@ internal sealed class VoiceCapture : IDisposable
                 }
                 input.Dispose();
             }
+            _transmitPump?.Dispose();
             inputDevice?.Dispose();
             enumerator?.Dispose();
             throw;
@@ -114,7 +115,6 @@ internal sealed class VoiceCapture : IDisposable
         {
             return;
         }
-        _talking = talking;
         if (talking)
         {
             Interlocked.Increment(ref _talkGeneration);
@@ -125,14 +125,16 @@ internal sealed class VoiceCapture : IDisposable
                 backlog = _preRoll.ToArray();
                 _preRoll.Clear();
                 _preRollBytes = 0;
-            }
-            foreach (byte[] pcm in backlog)
-            {
-                _transmitPump.QueuePcm(pcm);
+                foreach (byte[] pcm in backlog)
+                {
+                    _transmitPump.QueuePcm(pcm);
+                }
+                _talking = true;
             }
         }
         else
         {
+            _talking = false;
             _transmitPump.EndTalk();
         }
     }
@@ -233,9 +235,9 @@ internal sealed class VoiceCapture : IDisposable
             ClearPreRoll();
             return;
         }
-        if (!_talking)
+        lock (_preRollGate)
         {
-            lock (_preRollGate)
+            if (!_talking)
             {
                 _preRoll.Enqueue(pcm);
                 _preRollBytes += pcm.Length;
@@ -244,8 +246,8 @@ internal sealed class VoiceCapture : IDisposable
                     byte[] removed = _preRoll.Dequeue();
                     _preRollBytes -= removed.Length;
                 }
+                return;
             }
-            return;
         }
         int generation = Volatile.Read(ref _talkGeneration);
         if (Volatile.Read(ref _loggedMicGeneration) != generation)
@@ -294,7 +296,7 @@ internal sealed class VoiceCapture : IDisposable
                         await Task.Delay(150 * attempt).ConfigureAwait(false);
                         lock (_captureRecoveryGate)
                         {
-                            if (_disposed)
+                            if (_disposed || _suspended)
                             {
                                 return;
                             }

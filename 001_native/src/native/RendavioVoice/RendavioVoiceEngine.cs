@@ -62,7 +62,9 @@ internal sealed class VoiceEngineCore : IDisposable
             _deafened = false;
             _inputSuspended = false;
             _connectionCts = new CancellationTokenSource();
-            _connectionTask = Task.Run(() => ConnectionWorker(_options!, _connectionCts.Token));
+            var connectOptions = _options;
+            var cancellationToken = _connectionCts.Token;
+            _connectionTask = Task.Run(() => ConnectionWorker(connectOptions, cancellationToken));
         }
 
         return Task.FromResult((true, "Voice connection started."));
