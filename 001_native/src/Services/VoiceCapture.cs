@@ -119,16 +119,14 @@ internal sealed class VoiceCapture : IDisposable
         {
             Interlocked.Increment(ref _talkGeneration);
             _transmitPump.BeginTalk();
-            byte[][] backlog;
             lock (_preRollGate)
             {
-                backlog = _preRoll.ToArray();
-                _preRoll.Clear();
-                _preRollBytes = 0;
-                foreach (byte[] pcm in backlog)
+                foreach (byte[] pcm in _preRoll)
                 {
                     _transmitPump.QueuePcm(pcm);
                 }
+                _preRoll.Clear();
+                _preRollBytes = 0;
                 _talking = true;
             }
         }
