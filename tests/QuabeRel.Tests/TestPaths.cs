@@ -9,7 +9,7 @@ internal static class TestPaths
     public static string Configuration { get; } =
         new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
 
-    /// <summary>The build output folder of a program, e.g. Output("002_QuabeRelUpdater").</summary>
+    /// <summary>The build output folder of a program, e.g. Output("QuabeRelUpdater").</summary>
     public static string Output(string projectFolder) =>
         Path.Combine(RepoRoot, projectFolder, "bin", Configuration, "net10.0");
 

@@ -47,7 +47,7 @@ public sealed class LauncherTests
     internal static string InstallLauncher(string name)
     {
         var install = TestPaths.TempFolder(name);
-        foreach (var file in Directory.GetFiles(TestPaths.Output("003_QuabeRelLauncher")))
+        foreach (var file in Directory.GetFiles(TestPaths.Output("QuabeRelLauncher")))
         {
             var fileName = Path.GetFileName(file);
             File.Copy(file, Path.Combine(install, fileName == "QuabeRel" ? "QuabeRel.exe" : fileName));

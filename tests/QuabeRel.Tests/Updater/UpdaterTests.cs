@@ -75,7 +75,7 @@ public sealed class UpdaterTests
     }
 
     private int RunUpdater(string package, string? sha256 = null) => LauncherTests.Run(
-        Path.Combine(TestPaths.Output("002_QuabeRelUpdater"), "QuabeRelUpdater"),
+        Path.Combine(TestPaths.Output("QuabeRelUpdater"), "QuabeRelUpdater"),
         ["--package", package, "--install-dir", _install, "--launcher", Path.Combine(_install, "QuabeRel.exe"),
          "--expected-version", Version, "--sha256", sha256 ?? Sha256(package),
          "--size", new FileInfo(package).Length.ToString(), "--wait-pid", "0"],

@@ -37,7 +37,7 @@ public sealed class UpdateServiceTests : IDisposable
     {
         var data = TestPaths.TempFolder("update-data");
         var updater = Directory.CreateDirectory(Path.Combine(_install, "Updater")).FullName;
-        foreach (var file in Directory.GetFiles(TestPaths.Output("002_QuabeRelUpdater")))
+        foreach (var file in Directory.GetFiles(TestPaths.Output("QuabeRelUpdater")))
         {
             var name = Path.GetFileName(file);
             File.Copy(file, Path.Combine(updater, name == "QuabeRelUpdater" ? "QuabeRelUpdater.exe" : name));

@@ -47,7 +47,7 @@ public sealed class VoiceServers : IDisposable
     public string Devices { get; }
     internal HubStandIn Hub { get; }
 
-    public static string EnginePath { get; } = Path.Combine(TestPaths.Output("001_native"), OperatingSystem.IsWindows() ? "RendavioVoiceEngine.exe" : "RendavioVoiceEngine");
+    public static string EnginePath { get; } = Path.Combine(TestPaths.Output("RendavioVoiceEngine"), OperatingSystem.IsWindows() ? "RendavioVoiceEngine.exe" : "RendavioVoiceEngine");
 
     /// <summary>Hub state: b listens at (0.5, 0.5) facing +x, a speaks from (ax, ay); voice range 0.2.</summary>
     public object State(double ax = 0.5, double ay = 0.55, int frameIntervalMs = 100) => new
