@@ -183,7 +183,7 @@ internal sealed class MicrophoneSignalProcessor
     {
         var clamped = Math.Clamp(value, -1f, 1f);
         var sample = (short)Math.Clamp(
-            (int)Math.Round((double)(clamped * short.MaxValue)),
+            (int)Math.Round(clamped * short.MaxValue),
             short.MinValue,
             short.MaxValue);
         buffer[byteIndex] = (byte)(sample & 0xff);

@@ -10,7 +10,7 @@ namespace RendavioVoiceEngine;
 internal sealed class VoiceCapture : IDisposable
 {
     private const int PreRollMilliseconds = 120;
-    private static readonly int MaxPreRollBytes = (48000 * 2 * PreRollMilliseconds) / 1000;
+    private static readonly int MaxPreRollBytes = (EngineConstants.SampleRate * 2 * PreRollMilliseconds) / 1000;
 
     private readonly RendavioMumbleProtocol _protocol;
     private readonly MMDeviceEnumerator _enumerator;

@@ -292,7 +292,7 @@ internal sealed class VoiceEngineCore : IDisposable
     {
         RendavioMumbleProtocol? protocol;
         VoiceCapture? oldCapture = null;
-        VoiceCapture? addedCapture = null;
+        VoiceCapture? existingCapture = null;
         bool muted;
         bool deafened;
         bool talking;
@@ -325,7 +325,7 @@ internal sealed class VoiceEngineCore : IDisposable
             }
 
             retryCapture = protocol is not null && _capture is null && !_inputSuspended && !inputUnavailable;
-            addedCapture = retryCapture ? null : _capture;
+            existingCapture = retryCapture ? null : _capture;
         }
 
         try
@@ -421,7 +421,7 @@ internal sealed class VoiceEngineCore : IDisposable
         }
         else
         {
-            addedCapture?.ApplyAudio(audio);
+            existingCapture?.ApplyAudio(audio);
             lock (_gate)
             {
                 if (ReferenceEquals(_protocol, protocol) && protocol is not null)
@@ -905,7 +905,7 @@ internal sealed class VoiceEngineCore : IDisposable
             client.NoDelay = true;
             client.Client.SetSocketOption(
                 SocketOptionLevel.Tcp,
-                SocketOptionName.Debug,
+                SocketOptionName.NoDelay,
                 true);
             WriteLog("Mumble TCP voice tunnel configured for low-latency delivery (TCP_NODELAY).");
         }

@@ -14,7 +14,7 @@ internal sealed class SpatialVoiceMixer : IWaveProvider, IDisposable
     private readonly object _gate = new();
     private readonly Dictionary<uint, SpeakerSource> _sources = new();
     private readonly Dictionary<string, SpatialParameters> _spatial = new(StringComparer.OrdinalIgnoreCase);
-    private readonly WaveFormat _format = new(48000, 16, 2);
+    private readonly WaveFormat _format = new(EngineConstants.SampleRate, EngineConstants.BitsPerSample, 2);
 
     private WasapiOut? _output;
     private MMDevice? _outputDevice;
@@ -325,11 +325,11 @@ internal sealed class SpatialVoiceMixer : IWaveProvider, IDisposable
             var left = LimitMixedSample(_mixLeft[frame]);
             var right = LimitMixedSample(_mixRight[frame]);
             if (left != 0 || right != 0) mixed = true;
-            var payload = offset + frame * 4;
-            buffer[payload] = (byte)(left & 0xff);
-            buffer[payload + 1] = (byte)((left >> 8) & 0xff);
-            buffer[payload + 2] = (byte)(right & 0xff);
-            buffer[payload + 3] = (byte)((right >> 8) & 0xff);
+            var outputOffset = offset + frame * 4;
+            buffer[outputOffset] = (byte)(left & 0xff);
+            buffer[outputOffset + 1] = (byte)((left >> 8) & 0xff);
+            buffer[outputOffset + 2] = (byte)(right & 0xff);
+            buffer[outputOffset + 3] = (byte)((right >> 8) & 0xff);
         }
         if (mixed)
         {
