@@ -284,7 +284,7 @@ internal static class Program
         var deadline = DateTime.UtcNow + timeout;
         while (DateTime.UtcNow < deadline)
         {
-            var children = new List<Process>();
+            var running = new List<Process>();
             try
             {
                 if (waitPid > 0)
@@ -292,7 +292,7 @@ internal static class Program
                     try
                     {
                         var owner = Process.GetProcessById(waitPid);
-                        if (!owner.HasExited) children.Add(owner); else owner.Dispose();
+                        if (!owner.HasExited) running.Add(owner); else owner.Dispose();
                     }
                     catch (ArgumentException) { /* already gone */ }
                 }
@@ -300,12 +300,12 @@ internal static class Program
                     foreach (var process in Process.GetProcessesByName(name))
                     {
                         if (process.Id == Environment.ProcessId) { process.Dispose(); continue; }
-                        if (ProcessBelongsToInstall(process, installDirectory)) children.Add(process);
+                        if (ProcessBelongsToInstall(process, installDirectory)) running.Add(process);
                         else process.Dispose();
                     }
-                if (children.Count == 0) return;
+                if (running.Count == 0) return;
             }
-            finally { foreach (var child in children) child.Dispose(); }
+            finally { foreach (var process in running) process.Dispose(); }
             Thread.Sleep(250);
         }
         throw new TimeoutException("QuabeRel or its voice engine did not close in time. Close QuabeRel and try the update again.");
