@@ -712,7 +712,7 @@ public sealed partial class RendavioMapSurface : UserControl
         }
         foreach (var visual in _noteVisuals.Values)
         {
-            visual.RenderTransformOrigin = new Point(0.5, 0.95238095238095233);
+            visual.RenderTransformOrigin = new Point(0.5, 80.0 / 84.0);
             visual.RenderTransform = new ScaleTransform { ScaleX = inverseScale, ScaleY = inverseScale };
         }
     }

@@ -1,7 +1,7 @@
 namespace QuabeRel.Models;
 
 /// <summary>
-/// Individual speaker parameters for spatial spatialization.
+/// Individual speaker parameters for spatialization.
 /// </summary>
 public sealed record HubSpatialSpeakerModel(
     string VoiceId,
@@ -9,7 +9,7 @@ public sealed record HubSpatialSpeakerModel(
     float Pan);
 
 /// <summary>
-/// Frame containing multiple spatial speakers sequence.
+/// Frame containing multiple spatial speakers.
 /// </summary>
 public sealed record HubSpatialFrameModel(
     bool ListenerActive,

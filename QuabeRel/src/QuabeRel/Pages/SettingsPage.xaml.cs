@@ -160,8 +160,7 @@ namespace QuabeRel.Pages
 
         private void RenderConnection()
         {
-            var state = App.Services.State;
-            ConnectionText.Text = state.ConnectionLabel;
+            ConnectionText.Text = App.Services.State.ConnectionLabel;
         }
 
         private void MapKey_Click(object sender, RoutedEventArgs e)
@@ -176,7 +175,7 @@ namespace QuabeRel.Pages
             else App.Services.MapWindows.BeginMiniMapKeyCapture();
         }
 
-        private void ToggleMiniMap_Click(object sender, RoutedEventArgs e)
+        private void ShowMiniMap_Click(object sender, RoutedEventArgs e)
         {
             App.Services.Overlay.EnterEditMode();
             App.Services.MapWindows.ShowMiniMap();

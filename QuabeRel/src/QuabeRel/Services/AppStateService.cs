@@ -82,7 +82,7 @@ public sealed class AppStateService : ObservableObject
                         await RefreshAsync(cancellationToken);
                         return;
                     }
-                    AuthenticationMessage=string.IsNullOrWhiteSpace(result.Message)?"Sign-in was not completed.":result.Message!;
+                    AuthenticationMessage=string.IsNullOrWhiteSpace(result.Message)?"Sign-in was not completed.":result.Message;
                     return;
                 }
             }

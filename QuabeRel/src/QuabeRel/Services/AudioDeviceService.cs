@@ -52,7 +52,7 @@ public sealed class AudioDeviceService : IDisposable
 
             var converter = new CaptureAudioConverter(input.WaveFormat);
 
-            var playback = new BufferedWaveProvider(new WaveFormat(EngineConstants.SampleRate, 16, 1))
+            var playback = new BufferedWaveProvider(new WaveFormat(EngineConstants.SampleRate, EngineConstants.BitsPerSample, EngineConstants.Channels))
             {
                 BufferDuration = TimeSpan.FromMilliseconds(500),
                 DiscardOnBufferOverflow = true
@@ -114,7 +114,7 @@ public sealed class AudioDeviceService : IDisposable
                 return new AudioTestResult(false, "The selected output device is not available.");
             }
             output = new WasapiOut(device, AudioClientShareMode.Shared, true, 60);
-            var tone = new SignalGenerator(EngineConstants.SampleRate, 1) { Type = SignalGeneratorType.Sin, Frequency = TestToneFrequencyHz, Gain = TestToneGain };
+            var tone = new SignalGenerator(EngineConstants.SampleRate, EngineConstants.Channels) { Type = SignalGeneratorType.Sin, Frequency = TestToneFrequencyHz, Gain = TestToneGain };
             var toneVolume = new VolumeSampleProvider(tone) { Volume = Scale(volume) };
             output.Init(new SampleToWaveProvider16(toneVolume));
             lock (_gate)
